@@ -53,15 +53,15 @@ namespace BasicSpectrometerDLLConsole
 
                 // Wait for the exposure to complete:
                 int spectrums = 0;
-                // GetStatus writes the number of finished spectra into spectrums through ref, so
+                // GetStatus writes the number of finished spectra into spectrums through out, so
                 // the count printed after the loop comes from the last poll.
                 SpectrStatus status;
-                // This loop polls with no delay and no timeout, so it runs until the device leaves
-                // Busy and blocks forever if it never does.
+                // This loop polls with no delay and no timeout, so it runs until a spectrum is
+                // available or the device is idle, and blocks forever if neither happens.
                 do
                 {
-                    status = spectrometer.GetStatus(ref spectrums);
-                } while (status == SpectrStatus.Busy); // device is busy unless exposure has finished and spectrum is available or device is idle
+                    status = spectrometer.GetStatus(out spectrums);
+                } while (spectrums == 0 && status != SpectrStatus.Idle); // device is busy unless exposure has finished and spectrum is available or device is idle
 
                 // Read spectrum from device memory into memory of this computer:
                 Console.WriteLine($"Exposure finished. {spectrums} spectrum available in device.");

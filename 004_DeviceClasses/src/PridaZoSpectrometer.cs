@@ -101,6 +101,7 @@ namespace DeviceClasses
             TakeReferenceSpectrum = 0x0007,  // no longer supported
             RestoreFactoryDarkSpectrum = 0x0008,
             RestoreFactorySensitivityCal = 0x0009,
+            GetAllAvailableSpectra = 0x000A,  // status, then each available spectrum in a transfer of its own
             GetAutoExposureTime = 0x100A,  // get auto exposure target level in µs
             SetAutoExposureTime = 0x110A,  // set auto exposure target level in µs
             GetMinAutoExposureTime = 0x120A,  // get minimum possible value for auto exposure in µs
@@ -155,6 +156,11 @@ namespace DeviceClasses
         protected bool subtractDark = false;
         protected SpectrIntensityUnits intensityUnit = SpectrIntensityUnits.Counts;
         protected int triggerInConf = 0;
+        /// <summary>
+        /// Stopwatch ticks that the last reply took to arrive, measured around the read in
+        /// SendReceiveMessage.
+        /// </summary>
+        public long stopWatchTicks;
         /// <summary>
         /// This one buffer receives every reply. Its contents are valid only until the next command
         /// is sent.
@@ -526,6 +532,33 @@ namespace DeviceClasses
                 exposureTime = this.ReadInt((int)Cmd.GetExposureTime) * 1e-6f;
             }
             return spd;
+        }
+
+        /// <summary>
+        /// Fetch all spectra available in the device with one request. Each spectrum then arrives
+        /// as a separate transfer without a new command.
+        /// </summary>
+        /// <returns>The spectra, oldest first; empty if none is available yet.</returns>
+        public virtual SpectrumData[] GetAllSpectrumData()
+        {
+            int status = this.ReadInt((int)Cmd2.GetAllAvailableSpectra);
+            // The reply packs the state and the number of spectra as GetStatus does.
+            int numSpectra = (status >> 8) & 0xFFFF;
+            status = status & 0xFF;
+            if (status < 0) throw new Exception("Device status " + status + " indicates an error.");
+            SpectrumData[] spectra = new SpectrumData[numSpectra];
+            for (int i = 0; i < numSpectra; i++)
+            {
+                int length = this.port.Read(this.replyBuffer, this.replyBuffer.Length);
+                spectra[i] = this.ConvertSpectrumFromDevice(this.replyBuffer, length);
+            }
+            // The cached settings are refreshed only when spectra arrived, as in GetSpectrumData.
+            if (this.autoExposure && numSpectra > 0)  // read new exposure time in case of auto exposure mode
+            {
+                this.averaging = this.ReadInt((int)Cmd.GetAveraging);
+                this.exposureTime = this.ReadInt((int)Cmd.GetExposureTime) * 1e-6f;
+            }
+            return spectra;
         }
 
         protected SpectrumData ConvertSpectrumFromDevice(byte[] buffer, int length)
@@ -1072,7 +1105,9 @@ namespace DeviceClasses
             this.port.Write(sendMessage, sendMessage.Length);  // blocking function, returns when receive
             // The reply buffer must hold a full reply. Spectra and user data are the largest,
             // which is why it is 16384 + 108 bytes.
+            Stopwatch stopWatch = Stopwatch.StartNew();
             int numRxBytes = this.port.Read(replyBuffer, replyBuffer.Length);  // blocking function, returns when receive
+            this.stopWatchTicks = stopWatch.ElapsedTicks;
 
             if (numRxBytes == 0) throw new CommunicationException("No reply from device.");
             if (numRxBytes < 4) throw new CommunicationException("Not enough bytes received from device.");

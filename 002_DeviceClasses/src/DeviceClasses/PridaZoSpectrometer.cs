@@ -50,7 +50,6 @@ namespace DeviceClasses
             TakeReferenceSpectrum = 0x07,
             RestoreFactoryDarkSpectrum = 0x08,
             RestoreFactorySensitivityCal = 0x09,
-            GetAllAvailableSpectra = 0x0a,
 
             GetAutoExposureTime = 0x100A,
             SetAutoExposureTime = 0x110A,
@@ -140,7 +139,6 @@ namespace DeviceClasses
         protected bool subtractDark;
         protected SpectrIntensityUnits intensityUnit;
         private DateTime nextTimeUpdate = DateTime.MinValue;
-        public long stopWatchTicks;
 
         protected byte[] replyBuffer = new byte[0x406C];
         /// <summary>
@@ -444,32 +442,6 @@ namespace DeviceClasses
             return rv;
         }
 
-        /// <summary>
-        /// One request makes the device stream all ready spectra; each is then read as a separate
-        /// transfer without a new command.
-        /// </summary>
-        public virtual SpectrumData[] GetAllSpectrumData()
-        {
-            int n = ReadInt((int)Cmd2.GetAllAvailableSpectra);
-            int numSpectr = (n >> 8) & 0xffff;
-            n &= 0xff;
-            if (n < 0)
-                throw new Exception($"{"Device status"} {n} {"indicates an error."}");
-            SpectrumData[] rv = new SpectrumData[numSpectr];
-            for (int i = 0; i < numSpectr; i++)
-            {
-                int recvLen = usb.Read(replyBuffer, replyBuffer.Length);
-                rv[i] = ConvertSpectrumFromDevice(replyBuffer, recvLen);
-            }
-            // Refresh only when spectra arrived; an empty batch leaves the cached settings alone.
-            if (autoExposure && numSpectr > 0)
-            {
-                averaging = ReadInt((int)Cmd.GetAveraging);
-                exposureTime = ReadInt((int)Cmd.GetExposureTime) * 1e-6f;
-            }
-            return rv;
-        }
-
         protected byte[] ConvertSpectrumToDevice(SpectrumData spd)
         {
             byte[] packet = new byte[64 + spd.PixelCount * 4];
@@ -720,9 +692,7 @@ namespace DeviceClasses
                 throw new Exception("Interface is closed.");
             usb.Write(sendMessage, sendMessage.Length);
 
-            var sw = System.Diagnostics.Stopwatch.StartNew();
             int recvLength = usb.Read(replyBuffer, replyBuffer.Length);
-            this.stopWatchTicks = sw.ElapsedTicks;
             if (recvLength == 0)
                 throw new CommunicationException("No reply from device.");
             if (recvLength < 4)

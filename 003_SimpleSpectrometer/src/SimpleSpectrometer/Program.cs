@@ -12,7 +12,9 @@ namespace SimpleSpectrometer
 		static void Main()
 		{
 			// Must be called before any window is created, so before MainForm.
+#if NETCOREAPP3_0_OR_GREATER
 			Application.SetHighDpiMode(HighDpiMode.SystemAware);
+#endif
 			Application.EnableVisualStyles();
 			Application.SetCompatibleTextRenderingDefault(false);
 			Application.Run(new MainForm());
