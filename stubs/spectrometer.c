@@ -109,7 +109,7 @@ int standin_count(void)
 		d->pid = (int)pid;
 		d->serialNumber = 0x00510001 + count++;
 		snprintf(d->serial, sizeof d->serial, "%08X", d->serialNumber);
-		snprintf(d->path, sizeof d->path, "\\\\?\\usb#vid_354f&pid_%04x#%s#{a5dcbf10-6530-11d2-901f-00c04fb951ed}", d->pid, d->serial);
+		snprintf(d->path, sizeof d->path, "\\\\?\\usb#vid_354f&pid_%04x#%08X#{a5dcbf10-6530-11d2-901f-00c04fb951ed}", d->pid, d->serialNumber);
 	}
 	return count;
 }

@@ -51,8 +51,9 @@ void *SetupDiGetClassDevsW(const GUID *classGuid, const uint16_t *enumerator, vo
 	if (classGuid == NULL || !(flags & DIGCF_DEVICEINTERFACE)) { fail(ERROR_INVALID_PARAMETER); return INVALID_HANDLE_VALUE; }
 	devinfo *set = calloc(1, sizeof(devinfo));
 	set->magic = DEVINFO_MAGIC;
+	int count = standin_count();
 	if (memcmp(classGuid, &usbDeviceInterface, sizeof(GUID)) == 0)
-		for (int i = 0; i < standin_count() && i < 16; i++)
+		for (int i = 0; i < count && i < 16; i++)
 			set->devices[set->count++] = standin_get(i);
 	return set;
 }
@@ -109,7 +110,8 @@ void *CreateFileW(const uint16_t *fileName, uint32_t access, uint32_t shareMode,
 	for (; fileName != NULL && fileName[n] != 0 && n < 255; n++)
 		path[n] = fileName[n] < 128 ? (char)fileName[n] : '?';
 	path[n] = 0;
-	for (int i = 0; i < standin_count(); i++)
+	int count = standin_count();
+	for (int i = 0; i < count; i++)
 		if (strcasecmp(path, standin_path(standin_get(i))) == 0)
 		{
 			file *f = malloc(sizeof(file));

@@ -82,18 +82,16 @@ namespace AuxControls
 				StringFormat centered = new StringFormat { Alignment = StringAlignment.Center };
 				// Tick values stand below the plot area and left of it, the x label below them and
 				// the y label in the top left corner of the plot area.
-				foreach (float x in Ticks(MinX, MaxX, LogX))
+				foreach (float x in ShowGrid ? Ticks(MinX, MaxX, LogX) : new List<float>())
 				{
 					float px = MapX(x, area);
-					if (ShowGrid)
-						g.DrawLine(gridPen, px, area.Top, px, area.Bottom);
+					g.DrawLine(gridPen, px, area.Top, px, area.Bottom);
 					g.DrawString(x.ToString("G6"), Font, textBrush, px, area.Bottom + 2, centered);
 				}
-				foreach (float y in Ticks(MinY, MaxY, LogY))
+				foreach (float y in ShowGrid ? Ticks(MinY, MaxY, LogY) : new List<float>())
 				{
 					float py = MapY(y, area);
-					if (ShowGrid)
-						g.DrawLine(gridPen, area.Left, py, area.Right, py);
+					g.DrawLine(gridPen, area.Left, py, area.Right, py);
 					g.DrawString(y.ToString("G6"), Font, textBrush, area.Left - 2, py - Font.Height / 2,
 						new StringFormat { Alignment = StringAlignment.Far });
 				}
