@@ -18,20 +18,19 @@ namespace AuxControls
 		}
 
 		/// <summary>
-		/// One curve of single precision values; x and y must have the same length.
+		/// One curve of single precision values; x and y must have the same length. Lines is the
+		/// only style, so style is not kept.
 		/// </summary>
 		public class SinglePrecDataLayer
 		{
 			internal readonly float[] X, Y;
 			internal readonly Color Color;
-			internal readonly CurveStyle Style;
 
 			public SinglePrecDataLayer(float[] x, float[] y, Color color, CurveStyle style)
 			{
 				X = x;
 				Y = y;
 				Color = color;
-				Style = style;
 			}
 		}
 
