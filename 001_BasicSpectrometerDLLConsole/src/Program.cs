@@ -12,7 +12,8 @@ namespace BasicSpectrometerDLLConsole
             Console.WriteLine("-----------------");
 
             // Any exception from finding, opening or reading the device ends up in the single
-            // catch, which prints only the message.
+            // catch, which prints only the message; the device is closed either way.
+            Spectrometer spectrometer = null;
             try
             {
                 // Search for spectrometers:
@@ -25,7 +26,7 @@ namespace BasicSpectrometerDLLConsole
                 }
 
                 // Open the first spectrometer in the list:
-                Spectrometer spectrometer = spectrometers[0];
+                spectrometer = spectrometers[0];
                 spectrometer.Open();
 
                 // Get model and serial number of the spectrometer:
@@ -83,6 +84,11 @@ namespace BasicSpectrometerDLLConsole
             catch (Exception ex)
             {
                 Console.WriteLine($"An error occurrd: {ex.Message}");
+            }
+            finally
+            {
+                if (spectrometer != null)
+                    spectrometer.Close();
             }
         }
     }

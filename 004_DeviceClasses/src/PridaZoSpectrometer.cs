@@ -598,20 +598,20 @@ namespace DeviceClasses
             spd.ReadoutNoise = header.ReadoutNoise;
 
             // The name field holds up to three zero-terminated ASCII strings: name, intensity unit
-            // and sample. Each part is taken only if its terminator is found before offset 66. A
-            // missing terminator leaves that part and all later parts unset.
+            // and sample. Each part is taken only if its terminator is found inside the field,
+            // before offset 60. A missing terminator leaves that part and all later parts unset.
             int posEndName = Array.IndexOf(buffer, (byte)0, 36);
-            if ((posEndName >= 0) && (posEndName < 36 + 30))
+            if ((posEndName >= 0) && (posEndName < 36 + SpectrumHeaderNameMaxLength))
             {
                 spd.Name = Encoding.ASCII.GetString(buffer, 36, posEndName - 36);  // convert chars without last one (0).
                 posEndName++;
                 int posEndUnit = Array.IndexOf(buffer, (byte)0, posEndName);
-                if ((posEndUnit >= 0) && (posEndUnit < 36 + 30))
+                if ((posEndUnit >= 0) && (posEndUnit < 36 + SpectrumHeaderNameMaxLength))
                 {
                     spd.IntensityUnit = Encoding.ASCII.GetString(buffer, posEndName, posEndUnit - posEndName);
                     posEndUnit++;
                     int posEndSample = Array.IndexOf(buffer, (byte)0, posEndUnit);
-                    if ((posEndSample >= 0) && (posEndSample < 36 + 30))
+                    if ((posEndSample >= 0) && (posEndSample < 36 + SpectrumHeaderNameMaxLength))
                     {
                         spd.Sample = Encoding.ASCII.GetString(buffer, posEndUnit, posEndSample - posEndUnit);
                     }

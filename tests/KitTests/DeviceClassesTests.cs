@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using DeviceClasses;
@@ -68,6 +69,7 @@ namespace KitTests
             Assert.Equal("Stand-in Devices", found.Manufacturer);
             Assert.Equal("Stand-in Spectrometer (s/n: 00510001)", found.ToString());
             Assert.True(found == this.device && !ReferenceEquals(found, this.device));
+            Assert.Single(new HashSet<Device> { found, this.device });
             Assert.False(found.IsOpen);
 
             Assert.Equal(new Version(4, 3, 2, 0), this.device.SoftwareVersion);

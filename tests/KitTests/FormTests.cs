@@ -129,6 +129,7 @@ namespace KitTests
                 Click(form, "startButton");
                 Assert.True(openDuringRun);
                 Assert.Contains("Exposure cancelled by user.", Get<TextBox>(form, "logBox").Text);
+                Assert.Equal(SpectrStatus.Idle, Get<Spectrometer>(form, "spectr").GetStatus());
                 Assert.True(Get<Button>(form, "startButton").Enabled);
                 form.Close();
                 Assert.True(form.IsDisposed);

@@ -183,6 +183,7 @@ namespace FastReadout
                             Application.DoEvents();
                             if (stopButtonClicked)
                             {
+                                spectr.CancelExposure();
                                 appendLog("Exposure cancelled by user.");
                                 // Returning here skips the summary but still runs finally, which
                                 // flushes the log and re-enables the controls.
@@ -246,6 +247,7 @@ namespace FastReadout
                             Application.DoEvents();
                             if (stopButtonClicked)
                             {
+                                spectr.CancelExposure();
                                 appendLog("Exposure cancelled by user.");
                                 return;
                             }

@@ -145,7 +145,7 @@ namespace DeviceClasses
 		public abstract int Read(byte[] buffer, int count);
 		
 		/// <summary>Reads a byte.</summary>
-		public virtual byte ReadByte() { byte[] buf = new byte[1]; Read(buf, 1); return buf[0]; }
+		public virtual byte ReadByte() { byte[] buf = new byte[1]; if (Read(buf, 1) == 0) throw new CommunicationException("No byte received."); return buf[0]; }
 
 		/// <summary>Writes a line of ASCII text adding the New Line characters.</summary>
 		public virtual void WriteLine(string text)
@@ -176,7 +176,8 @@ namespace DeviceClasses
 			{
 				// One byte per call, so nothing past the terminator is consumed and the next read
 				// starts right after it.
-				Read(buf, 1); // Reads bytes one by one
+				if (Read(buf, 1) == 0) // Reads bytes one by one
+					throw new CommunicationException("No line terminator received.");
 				// The '\r' is appended like any other character and removed only when a '\n'
 				// follows it; a '\r' followed by anything else stays in the text and reading
 				// continues.
@@ -274,9 +275,9 @@ namespace DeviceClasses
 		}
 
 		/// <summary>
-		/// Standard hashcode.
+		/// Hash code of the ToString() value, so that Devices equal by Equals share it.
 		/// </summary>
-		public override int GetHashCode() { return base.GetHashCode(); }
+		public override int GetHashCode() { return ToString().GetHashCode(); }
 	}
 
 
