@@ -26,15 +26,15 @@ namespace DeviceClasses
             string[] DevicePathList = WinUsbInterface.FindInterfaces();
             try
             {
-                foreach (string Device in DevicePathList)
+                foreach (string devicePath in DevicePathList)
                 {
                     // Only device paths with this USB prefix are considered, and the narrower 0103
                     // prefix is excluded. The match is case-sensitive.
-                    if (Device.StartsWith(@"\\?\usb#vid_354f&pid_01"))
+                    if (devicePath.StartsWith(@"\\?\usb#vid_354f&pid_01"))
                     {
-                        if (!Device.StartsWith(@"\\?\usb#vid_354f&pid_0103"))
+                        if (!devicePath.StartsWith(@"\\?\usb#vid_354f&pid_0103"))
                         {
-                            PridaZoSpectrometer dev = new PridaZoSpectrometer(Device);
+                            PridaZoSpectrometer dev = new PridaZoSpectrometer(devicePath);
                             // Devices whose interface could not be used are left out instead of
                             // failing the search.
                             if (dev.IsAvailable) devCollection.Add(dev);
@@ -201,13 +201,13 @@ namespace DeviceClasses
                 this.pixelCount = this.ReadInt((int)Cmd.GetPixelCount);
                 // Four coefficients are read from consecutive command codes that start at
                 // GetWavelengthCoeff0.
-                int WavelenLength = 4;
-                float[] Wavelength = new float[WavelenLength];
-                for (int i = 0; i < WavelenLength; i++)
-                    Wavelength[i] = this.ReadFloat((int)Cmd2.GetWavelengthCoeff0 + i);
+                int numCoeff = 4;
+                float[] coeff = new float[numCoeff];
+                for (int i = 0; i < numCoeff; i++)
+                    coeff[i] = this.ReadFloat((int)Cmd2.GetWavelengthCoeff0 + i);
                 this.wavelengths = new float[this.PixelCount];
                 for (int i = 0; i < this.pixelCount; i++)
-                    this.wavelengths[i] = Wavelength[0] + (Wavelength[1] + (Wavelength[2] + Wavelength[3] * i) * i) * i;
+                    this.wavelengths[i] = coeff[0] + (coeff[1] + (coeff[2] + coeff[3] * i) * i) * i;
                 // The device reports exposure times in µs, and this class stores them in seconds.
                 this.minExposureTime = this.ReadInt((int)Cmd.GetMinExposureTime) * 1e-6f;
                 this.maxExposureTime = (float)Math.Floor(this.ReadInt((int)Cmd.GetMaxExposureTime) * 1e-6f);  // Round down to the next second, because the device's values may be a bit unrealistic

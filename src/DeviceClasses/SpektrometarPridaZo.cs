@@ -268,10 +268,10 @@ namespace DeviceClasses
 			// Equality is by ToString text, so distinct objects with the same DeviceName and
 			// SerialNumber compare equal, as do two devices with the same name and empty serial
 			// numbers.
-			Device obj_copy = obj as Device;
-			if (ReferenceEquals(obj_copy, null)) return false;
+			Device other = obj as Device;
+			if (ReferenceEquals(other, null)) return false;
 			if (ReferenceEquals(this, obj)) return true;
-			return obj_copy.ToString() == this.ToString();
+			return other.ToString() == this.ToString();
 		}
 
 		/// <summary>
