@@ -356,10 +356,9 @@ namespace DeviceClasses
             }
             set
             {
-                float t = value;
                 // This has the same µs conversion and overflow behaviour as AutoExposureTime. No
                 // range check against Min or MaxExposureTime is made here.
-                this.WriteInt((int)Cmd.SetExposureTime, (int)System.Convert.ToUInt32(t * 1e6f));
+                this.WriteInt((int)Cmd.SetExposureTime, (int)System.Convert.ToUInt32(value * 1e6f));
                 this.exposureTime = value;
             }
         }
@@ -587,7 +586,7 @@ namespace DeviceClasses
             SpectrumData spd = new SpectrumData();
             float[] values = new float[pixelCount];
             spd.Values = values;
-            spd.ExposureTime = (float)header.ExposureTime * 1e-6f;
+            spd.ExposureTime = header.ExposureTime * 1e-6f;
             spd.Averaging = (int)header.Averaging;
             spd.LoadLevel = header.LoadLevel;
             spd.SensorTemperature = header.SensorTemperature;
@@ -722,8 +721,7 @@ namespace DeviceClasses
         /// <returns></returns>
         public override float[] GetSpectrum()
         {
-            SpectrumData spd = GetSpectrumData();
-            return spd.Values;
+            return GetSpectrumData().Values;
         }
 
         // read one of the factory calibration spectra, return null if is empty, optional for index DarkSpectrum = 5, RefSpectrum = 7
@@ -1015,8 +1013,7 @@ namespace DeviceClasses
         {
             byte[] bytes = new byte[8];
             this.CopyIntToByteArray(cmd, bytes, 0);
-            byte[] valByt = BitConverter.GetBytes(value);
-            Buffer.BlockCopy(valByt, 0, bytes, 4, 4);
+            Buffer.BlockCopy(BitConverter.GetBytes(value), 0, bytes, 4, 4);
             this.SendReceiveMessage(bytes, this.replyBuffer);
         }
 
@@ -1055,8 +1052,7 @@ namespace DeviceClasses
 
         protected int ReadBulk(int cmd)
         {
-            int length = this.SendReceiveMessage(new byte[] { (byte)cmd, (byte)(cmd >> 8), 0, 0 }, this.replyBuffer);
-            return length;
+            return this.SendReceiveMessage(new byte[] { (byte)cmd, (byte)(cmd >> 8), 0, 0 }, this.replyBuffer);
         }
 
         protected int ReadBulk(int cmd, int page)
@@ -1064,8 +1060,7 @@ namespace DeviceClasses
             byte[] bytes = new byte[8];
             this.CopyIntToByteArray(cmd, bytes, 0);
             this.CopyIntToByteArray(page, bytes, 4);
-            int length = this.SendReceiveMessage(bytes, this.replyBuffer);
-            return length;
+            return this.SendReceiveMessage(bytes, this.replyBuffer);
         }
 
         protected void WriteBulk(int cmd, byte[] data)

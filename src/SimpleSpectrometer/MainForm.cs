@@ -55,8 +55,8 @@ namespace SimpleSpectrometer
 				expTimeBox.Maximum = (decimal)(spectr.MaxExposureTime * 1000);
 				expTimeBox.Minimum = (decimal)(spectr.MinExposureTime * 1000);
 				expTimeBox.Value = (decimal)(spectr.ExposureTime * 1000);
-				averagingBox.Maximum = (decimal)spectr.MaxAveraging;
-				averagingBox.Value = (decimal)spectr.Averaging;
+				averagingBox.Maximum = spectr.MaxAveraging;
+				averagingBox.Value = spectr.Averaging;
 				// Called directly for one status read; this can also fetch and show a spectrum if
 				// one is waiting.
 				readoutTimer_Tick(this, EventArgs.Empty); // Updates status
@@ -212,7 +212,7 @@ namespace SimpleSpectrometer
 									writer.Write('\t');
 									// InvariantCulture keeps '.' as the decimal separator, so the
 									// file format does not depend on the user's regional settings.
-									writer.Write(((float)spectrum.Values[i]).ToString(System.Globalization.CultureInfo.InvariantCulture));
+									writer.Write(spectrum.Values[i].ToString(System.Globalization.CultureInfo.InvariantCulture));
 									writer.WriteLine();
 								}
 							}
