@@ -738,9 +738,9 @@ namespace DeviceClasses
             // Indices 1 and 2 have no equivalent there and are rejected.
             if (this.softwareVersion < this.minFirmwareSensorGain)
             {
-                if ((int)index > 2)
+                if (index > CalibrSpectra.PRNUSpectrum)
                     index = (CalibrSpectra)((int)index - 2);
-                else if (index != 0)
+                else if (index != CalibrSpectra.OffsetSpectrum_LowGain)
                     throw new Exception("Currently not supported by the device. Please update the firmware.");
             }
 
@@ -763,7 +763,7 @@ namespace DeviceClasses
         {
             // The protection decision uses the index as passed, before any old-firmware remapping.
             // Indices 0 to 4 need the passcode and are sent with it as an extra parameter.
-            bool protect = (int)index <= (int)CalibrSpectra.FactorySensCal;
+            bool protect = index <= CalibrSpectra.FactorySensCal;
 
             if (this.softwareVersion < this.minFirmwareCalibrSpectra)
                 throw new Exception("Currently not supported by the device. Please update the firmware.");
@@ -773,9 +773,9 @@ namespace DeviceClasses
 
             if (this.softwareVersion < this.minFirmwareSensorGain)
             {
-                if ((int)index > 2)
+                if (index > CalibrSpectra.PRNUSpectrum)
                     index = (CalibrSpectra)((int)index - 2);
-                else if (index != 0)
+                else if (index != CalibrSpectra.OffsetSpectrum_LowGain)
                     throw new Exception("Currently not supported by the device. Please update the firmware.");
             }
 
@@ -896,7 +896,7 @@ namespace DeviceClasses
                 // Older firmware encodes the hardware trigger as bits 1 and 2 both set. Any other
                 // value is reported as FreeRunningTriggerEnd.
                 if (this.softwareVersion < this.minFirmwareNewTriggering)
-                    return (TriggerModes)(((this.triggerInConf & 0x06) == 0x06) ? 2 : 0);
+                    return ((this.triggerInConf & 0x06) == 0x06) ? TriggerModes.HardwareTrigger : TriggerModes.FreeRunningTriggerEnd;
                 else
                     return (TriggerModes)(this.triggerInConf & 0xFF);
             }
