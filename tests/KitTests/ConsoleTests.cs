@@ -7,7 +7,7 @@ using Xunit;
 
 namespace KitTests
 {
-    /// <summary>The BasicSpectrometer console (job 1), its Main run as the program runs it.</summary>
+    /// <summary>The BasicSpectrometer console, its Main run as the program runs it.</summary>
     public class ConsoleTests : IDisposable
     {
         public void Dispose()

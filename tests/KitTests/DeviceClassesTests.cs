@@ -11,7 +11,7 @@ using Xunit;
 namespace KitTests
 {
     /// <summary>
-    /// DeviceClasses (job 4) through PridaZoSpectrometer.FindDevices and the real WinUsbInterface,
+    /// DeviceClasses through PridaZoSpectrometer.FindDevices and the real WinUsbInterface,
     /// attached to the stand-in spectrometer of stubs/.
     /// </summary>
     public class DeviceClassesTests : IDisposable

@@ -13,7 +13,7 @@ using Xunit;
 namespace KitTests
 {
     /// <summary>
-    /// FastReadout (job 2) and SimpleSpectrometer (job 3), driven through their own controls in a
+    /// FastReadout and SimpleSpectrometer, driven through their own controls in a
     /// window of their own thread.
     /// </summary>
     public class FormTests : IDisposable
